@@ -90,9 +90,9 @@ namespace EDSExport
         {
             // Only * and ? are wildcards; everything else is matched literally, and the pattern
             // must cover the whole string.
-            return "^" + Regex.Escape(pattern).
+            return "^(?:" + Regex.Escape(pattern).
                 Replace("\\*", ".*").
-                Replace("\\?", ".") + "$";
+                Replace("\\?", ".") + ")$";
         }
 
         private void UpdateApps()

@@ -125,7 +125,7 @@ namespace EDSExport.iPhone
 
 		public bool Connect()
         {
-            var error = LibiMobileDevice.NewDevice(out _handle, UniqueDeviceId);
+            var error = LibiMobileDevice.NewDevice(out _handle, System.Runtime.InteropServices.Marshal.PtrToStringAnsi(Udid));
             if (error != LibiMobileDevice.iDeviceError.iDeviceESuccess)
             {
                 return false;
