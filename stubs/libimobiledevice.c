@@ -229,8 +229,11 @@ int lockdownd_service_descriptor_free(struct lockdownd_service_descriptor *servi
 /* Only the whole dictionary, asked for with no domain and no key, is served. */
 int lockdownd_get_value(char *client, const char *domain, const char *key, plist_t *value)
 {
-    *value = domain || key ? NULL : read_plist(client, "lockdown.plist");
-    return domain || key ? LOCKDOWN_E_INVALID_ARG : *value ? 0 : LOCKDOWN_E_UNKNOWN_ERROR;
+    *value = NULL;
+    if (domain || key)
+        return LOCKDOWN_E_INVALID_ARG;
+    *value = read_plist(client, "lockdown.plist");
+    return *value ? 0 : LOCKDOWN_E_UNKNOWN_ERROR;
 }
 
 int lockdownd_validate_pair(char *client, void *pair_record)
