@@ -64,18 +64,19 @@ static char *utf8(const uint16_t *s)
 }
 
 /*
- * The folder of a container, from \\.\READER\NAME or READER\\NAME: the parts between
- * backslashes, less empty ones and ".", must be READER and NAME. NULL for any other name.
+ * The folder of a container, from \\.\READER\NAME or READER\NAME: the parts between
+ * backslashes, less empty ones and "." before READER, must be READER and NAME. NULL for any other
+ * name.
  */
 static char *container_dir(const uint16_t *name)
 {
     const char *keys = getenv("SIGNFILE_KEYS");
-    char *s = utf8(name), *parts[3], *save, *dir = NULL;
+    char *s = utf8(name), *rest = s, *parts[3], *dir = NULL;
     int n = 0;
-    for (char *tok = strtok_r(s, "\\", &save); tok && n < 3; tok = strtok_r(NULL, "\\", &save))
-        if (strcmp(tok, "."))
+    for (char *tok; (tok = strsep(&rest, "\\")) && n < 3;)
+        if (n || (*tok && strcmp(tok, ".")))
             parts[n++] = tok;
-    if (keys && n == 2) {
+    if (keys && n == 2 && *parts[1]) {
         dir = malloc(strlen(keys) + strlen(parts[0]) + strlen(parts[1]) + 3);
         sprintf(dir, "%s/%s/%s", keys, parts[0], parts[1]);
     }

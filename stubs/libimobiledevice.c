@@ -268,6 +268,17 @@ int house_arrest_client_start_service(idevice_t device, house_arrest_client_t *c
     return 0;
 }
 
+int house_arrest_client_free(house_arrest_client_t client)
+{
+    if (client) {
+        free(client->dir);
+        free(client->app);
+        plist_free(client->result);
+    }
+    free(client);
+    return 0;
+}
+
 /* VendDocuments opens apps/<appid>/; for an app without one the result holds an Error. */
 int house_arrest_send_command(house_arrest_client_t client, const char *command, const char *appid)
 {
@@ -302,9 +313,15 @@ int afc_client_new_from_house_arrest_client(house_arrest_client_t client, char *
 }
 
 /* com.apple.afc serves the phone's media folder. */
-int afc_client_start_service(idevice_t device, char **client, const char *label)
+int afc_client_new(idevice_t device, struct lockdownd_service_descriptor *service, char **client)
 {
-    *client = join(device, "media");
+    *client = service ? join(device, "media") : NULL;
+    return service ? 0 : AFC_E_INVALID_ARG;
+}
+
+int afc_client_free(char *client)
+{
+    free(client);
     return 0;
 }
 

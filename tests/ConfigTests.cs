@@ -18,6 +18,9 @@ namespace EDSExport.Tests
             var broken = Path.Combine(TestEnv.NewDir("config"), "config.xml");
             File.WriteAllText(broken, "<Config><App>");
             Assert.False(new Config().Load(broken));
+
+            // A string with no XML declaration, in the default encoding.
+            Assert.Equal("Заметки", XmlSerializerHelper<Config>.Parse("<Config><App>Заметки</App></Config>").App);
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace EDSExport.Tests
             Assert.DoesNotContain("key data", File.ReadAllText(file));
 
             // The name as MainForm.ImportFromFile hands it on.
-            log = TestEnv.Log(job => job.ImportContainerFromFile(@"REGISTRY\\Петров копия", "1234", "пароль", file));
+            log = TestEnv.Log(job => job.ImportContainerFromFile(@"REGISTRY\Петров копия", "1234", "пароль", file));
             Assert.Equal("Импортирование контейнера завершено", log[log.Count - 1]);
             var imported = Path.Combine(TestEnv.Keys, "REGISTRY", "Петров копия");
             Assert.Equal("key data of Петров", File.ReadAllText(Path.Combine(imported, "key")));
@@ -33,15 +33,15 @@ namespace EDSExport.Tests
             var file = Path.Combine(dir, "cspexport");
             Assert.True(new Job().ExportContainer(@"\\.\REGISTRY\Сидоров", "right", file));
 
-            var log = TestEnv.Log(job => job.ImportContainerFromFile(@"REGISTRY\\Сидоров 2", "1", "wrong", file));
+            var log = TestEnv.Log(job => job.ImportContainerFromFile(@"REGISTRY\Сидоров 2", "1", "wrong", file));
             Assert.Contains("Неверный пароль для расшифровки ключа", log);
             Assert.False(Directory.Exists(Path.Combine(TestEnv.Keys, "REGISTRY", "Сидоров 2")));
 
-            log = TestEnv.Log(job => job.ImportContainerFromFile(@"REGISTRY\\Сидоров 2", "1", "right", Path.Combine(dir, "missing")));
+            log = TestEnv.Log(job => job.ImportContainerFromFile(@"REGISTRY\Сидоров 2", "1", "right", Path.Combine(dir, "missing")));
             Assert.Contains("Не найден файл с данными", log);
 
             File.WriteAllText(Path.Combine(dir, "other"), "not an export");
-            log = TestEnv.Log(job => job.ImportContainerFromFile(@"REGISTRY\\Сидоров 2", "1", "right", Path.Combine(dir, "other")));
+            log = TestEnv.Log(job => job.ImportContainerFromFile(@"REGISTRY\Сидоров 2", "1", "right", Path.Combine(dir, "other")));
             Assert.Contains("Не удалось загрузить файл с данными", log);
 
             // A container that exists already stays as it was.

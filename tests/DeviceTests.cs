@@ -68,6 +68,17 @@ namespace EDSExport.Tests
             Assert.True(TestEnv.WaitFor(() => _updates > updates && Find("Телефон 2") != null));
             Assert.Null(Find("Заблокированное устройство"));
             Directory.Delete(phone, true);
+
+            // One whose properties can't be read once it is unlocked stays locked.
+            phone = AddPhone("unreadable", "Телефон 0", locked: true);
+            File.Delete(Path.Combine(phone, "lockdown.plist"));
+            Assert.True(TestEnv.WaitFor(() => Find("Заблокированное устройство") != null));
+            updates = _updates;
+            File.Delete(Path.Combine(phone, "locked"));
+            Assert.True(TestEnv.WaitFor(() => _updates > updates));
+            Assert.NotNull(Find("Заблокированное устройство"));
+            Directory.Delete(phone, true);
+            Assert.True(TestEnv.WaitFor(() => Find("Заблокированное устройство") == null));
         }
 
         [Fact]

@@ -62,7 +62,6 @@ namespace DocumentManager2
 	public struct CRYPT_OBJID_BLOB
 	{
 		public Int32 cbData;
-		[MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0)]
 		public IntPtr pbData;
     }
     [StructLayout(LayoutKind.Sequential)]

@@ -349,7 +349,7 @@ namespace EDSExport
                     // A name matching READER\NAME keeps both parts; any other name gets the
                     // REGISTRY reader prefix, so the text box is rewritten before the file dialog
                     // opens and the job receives the normalized name.
-                    newContainerTB.Text = rCsp.IsMatch(newContainerTB.Text) ? rCsp.Replace(newContainerTB.Text, @"$1\\$2") : rReg.Replace(newContainerTB.Text, @"REGISTRY\\$0");
+                    newContainerTB.Text = rCsp.IsMatch(newContainerTB.Text) ? rCsp.Replace(newContainerTB.Text, @"$1\$2") : rReg.Replace(newContainerTB.Text, @"REGISTRY\$0");
 
                     if (importFileDialog.ShowDialog(this) != DialogResult.OK) return;
                     var import = importFileDialog.FileName;

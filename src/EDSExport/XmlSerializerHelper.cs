@@ -36,10 +36,11 @@ namespace EDSExport
 		/// </summary>
 		public static T Parse(string xml, Encoding encoding)
 		{
-			// The string becomes bytes in the given encoding, so any encoding named in the XML
-			// declaration should agree with it.
+			// The string becomes bytes in the given encoding, which the reader takes when the XML
+			// declaration names none, so any encoding that it names should agree with it.
 			using (MemoryStream mstream = new MemoryStream(encoding.GetBytes(xml)))
-				return Load(mstream);
+			using (XmlReader reader = XmlReader.Create(mstream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }, new XmlParserContext(null, null, null, XmlSpace.None, encoding)))
+				return (T)GetSerializer(typeof(T)).Deserialize(reader);
 		}
 
 		/// <summary>

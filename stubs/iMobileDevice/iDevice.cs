@@ -65,7 +65,7 @@ namespace imobileDeviceiDevice
         static extern void plist_to_xml_free(IntPtr xml);
 
         [DllImport(PlistLibrary, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern void plist_free(IntPtr plist);
+        public static extern void plist_free(IntPtr plist);
 
         public static string PlistToXml(IntPtr plist)
         {
@@ -213,6 +213,9 @@ namespace imobileDeviceiDevice
         }
 
         [DllImport(LibiMobileDevice.Library, CallingConvention = CallingConvention.Cdecl)]
+        public static extern house_arrest_error_t house_arrest_client_free(IntPtr client);
+
+        [DllImport(LibiMobileDevice.Library, CallingConvention = CallingConvention.Cdecl)]
         public static extern house_arrest_error_t house_arrest_send_command(IntPtr client, string command, string appid);
 
         [DllImport(LibiMobileDevice.Library, CallingConvention = CallingConvention.Cdecl)]
@@ -235,7 +238,10 @@ namespace imobileDeviceiDevice
         const int AFC_FOPEN_WRONLY = 3;
 
         [DllImport(LibiMobileDevice.Library, CallingConvention = CallingConvention.Cdecl)]
-        public static extern AFCError afc_client_start_service(IntPtr device, out IntPtr client, string label);
+        public static extern AFCError afc_client_new(IntPtr device, IntPtr service, out IntPtr client);
+
+        [DllImport(LibiMobileDevice.Library, CallingConvention = CallingConvention.Cdecl)]
+        public static extern AFCError afc_client_free(IntPtr client);
 
         [DllImport(LibiMobileDevice.Library, CallingConvention = CallingConvention.Cdecl)]
         public static extern AFCError afc_get_file_info(IntPtr client, string path, out IntPtr fileInformation);

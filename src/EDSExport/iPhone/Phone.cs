@@ -52,9 +52,6 @@ namespace EDSExport.iPhone
 
                 if (ldret != Lockdown.LockdownError.LOCKDOWN_E_SUCCESS || doc == null)
                 {
-                    Lockdown.FreeService(outSvc);
-                    Lockdown.FreeClient(service);
-
 				    return false;
 			    }
 			    // fill properties
@@ -104,6 +101,12 @@ namespace EDSExport.iPhone
 			    // fail to start.
 			    Locked = false;
 
+			    // The services and file client of an earlier Update are released first.
+			    Lockdown.FreeService(_afc2Svc);
+			    Lockdown.FreeService(_afcSvc);
+			    AFC.afc_client_free(_hAfc);
+			    _afc2Svc = _afcSvc = _hAfc = IntPtr.Zero;
+
 			    // Start the afc2 service, falling back to afc.
 			    ldret = Lockdown.lockdownd_start_service(service, "com.apple.afc2", out _afc2Svc);
 			    if (ldret != Lockdown.LockdownError.LOCKDOWN_E_SUCCESS)
@@ -113,7 +116,9 @@ namespace EDSExport.iPhone
 					     return false;
 			    }
 
-			    AFC.afc_client_start_service(_handle, out _hAfc, "EDSExport");
+			    // The file client talks to afc2 when it started, else to afc.
+			    if (AFC.afc_client_new(_handle, _afc2Svc != IntPtr.Zero ? _afc2Svc : _afcSvc, out _hAfc) != AFC.AFCError.AFC_E_SUCCESS)
+				    return false;
 		    }
 		    finally
 		    {
@@ -180,18 +185,26 @@ namespace EDSExport.iPhone
 				// appId.
 				haret = HouseArrest.house_arrest_send_command(houseArrest, "VendDocuments", appId);
 				if (haret != HouseArrest.house_arrest_error_t.HOUSE_ARREST_E_SUCCESS)
+				{
+					HouseArrest.house_arrest_client_free(houseArrest);
 					return false;
+				}
 
 				haret = HouseArrest.house_arrest_get_result(houseArrest, out IntPtr result);
 				if (haret != HouseArrest.house_arrest_error_t.HOUSE_ARREST_E_SUCCESS)
+				{
+					HouseArrest.house_arrest_client_free(houseArrest);
 					return false;
+				}
 
 				var xml = LibiMobileDevice.PlistToXml(result);
+				LibiMobileDevice.plist_free(result);
 				var plist = new PList(xml, true);
 				// House arrest can report failure inside the result plist under the key Error
 				// while the call itself returned success.
 				if (plist.ContainsKey("Error"))
 				{
+					HouseArrest.house_arrest_client_free(houseArrest);
 					return false;
 				}
 
@@ -227,7 +240,7 @@ namespace EDSExport.iPhone
 				if (ip_ret != InstallationProxy.InstproxyError.INSTPROXY_E_SUCCESS)
 					return null;
 
-				InstallationProxy.GetApplications(proxy, out var apps);
+				ip_ret = InstallationProxy.GetApplications(proxy, out var apps);
 				if (ip_ret == InstallationProxy.InstproxyError.INSTPROXY_E_SUCCESS)
 				{
 					InstallationProxy.instproxy_client_free(proxy);
