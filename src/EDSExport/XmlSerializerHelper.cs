@@ -39,8 +39,7 @@ namespace EDSExport
 			// The string becomes bytes in the given encoding, which the reader takes when the XML
 			// declaration names none, so any encoding that it names should agree with it.
 			using (MemoryStream mstream = new MemoryStream(encoding.GetBytes(xml)))
-			using (XmlReader reader = XmlReader.Create(mstream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }, new XmlParserContext(null, null, null, XmlSpace.None, encoding)))
-				return (T)GetSerializer(typeof(T)).Deserialize(reader);
+				return Load(mstream, encoding);
 		}
 
 		/// <summary>
@@ -89,7 +88,8 @@ namespace EDSExport
 		/// <summary>
 		/// Загружает из потока объект заданного типа
 		/// </summary>
-		public static T Load(Stream stream)
+		/// <param name="encoding">Кодировка потока, если XML-декларация её не называет; без неё — UTF-8</param>
+		public static T Load(Stream stream, Encoding encoding = null)
 		{
 			XmlSerializer serializer = GetSerializer(typeof(T));
 			XmlReaderSettings readerSettings = new XmlReaderSettings
@@ -97,7 +97,7 @@ namespace EDSExport
 				DtdProcessing = DtdProcessing.Prohibit,
 				XmlResolver = null
 			};
-			using (XmlReader reader = XmlReader.Create(stream, readerSettings))
+			using (XmlReader reader = XmlReader.Create(stream, readerSettings, new XmlParserContext(null, null, null, XmlSpace.None, encoding)))
 				return (T)serializer.Deserialize(reader);
 		}
 
