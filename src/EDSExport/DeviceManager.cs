@@ -16,11 +16,11 @@ namespace EDSExport
 
         public event EventHandler OnUpdate;
 
-        private PhoneManager _phoneManagerManager;
+        private PhoneManager _phoneManager;
 
         public PhoneManager PhoneManager
         {
-            get { return _phoneManagerManager; }
+            get { return _phoneManager; }
         }
 
         /// <summary>
@@ -29,13 +29,13 @@ namespace EDSExport
         /// </summary>
         public void Init()
         {
-            _phoneManagerManager = new PhoneManager();
-            this._phoneManagerManager.Connect += PhoneManagerManagerOnConnect;
-            this._phoneManagerManager.Disconnect += PhoneManagerManagerOnDisconnect;
-            this._phoneManagerManager.Update += PhoneManagerManagerOnUpdate;
+            _phoneManager = new PhoneManager();
+            this._phoneManager.Connect += PhoneManagerOnConnect;
+            this._phoneManager.Disconnect += PhoneManagerOnDisconnect;
+            this._phoneManager.Update += PhoneManagerOnUpdate;
         }
 
-        private void PhoneManagerManagerOnUpdate(object sender, PhoneManager.UpdateEventArgs updateEventArgs)
+        private void PhoneManagerOnUpdate(object sender, PhoneManager.UpdateEventArgs updateEventArgs)
         {
             Device d;
             // Update events for a handle that was never connected, or already removed, are ignored
@@ -47,7 +47,7 @@ namespace EDSExport
             }
         }
 
-        private void PhoneManagerManagerOnConnect(object sender,
+        private void PhoneManagerOnConnect(object sender,
             PhoneManager.ConnectEventArgs connectEventArgs)
         {
             var d = new Device(connectEventArgs.Phone);
@@ -58,7 +58,7 @@ namespace EDSExport
                 OnConnect(this, EventArgs.Empty);
         }
 
-        private void PhoneManagerManagerOnDisconnect(object sender, PhoneManager.DisconnectEventArgs disconnectEventArgs)
+        private void PhoneManagerOnDisconnect(object sender, PhoneManager.DisconnectEventArgs disconnectEventArgs)
         {
             // Remove returns false for an unknown handle, so a disconnect without a matching
             // connect still raises OnDisconnect.
@@ -66,14 +66,14 @@ namespace EDSExport
             if (OnDisconnect != null) OnDisconnect(this, EventArgs.Empty);
         }
 
-        public Dictionary<nint, Device> Devices = new Dictionary<nint, Device>();
+        public Dictionary<IntPtr, Device> Devices = new Dictionary<IntPtr, Device>();
     }
 
     public class Device
     {
         public String Name;
         private readonly Phone _phone;
-        public nint Handle;
+        public IntPtr Handle;
 
         public Device(Phone phone)
         {
