@@ -40,7 +40,7 @@ namespace imobileDeviceiDevice
         }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        public delegate void LibIMDDeviceNotificationCallback(ref idevice_event_t callback);
+        public delegate void LibIMDDeviceNotificationCallback(ref idevice_event_t eventData);
 
         [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
         static extern iDeviceError idevice_event_subscribe(LibIMDDeviceNotificationCallback callback, IntPtr userData);

@@ -51,18 +51,18 @@ namespace EDSExport.iPhone
 		/// <summary>
 		/// Device connected, disconnected and paired event callback.
 		/// </summary>
-		/// <param name="callback">event_data reference.</param>
-		internal void _NotifyCallback(ref LibiMobileDevice.idevice_event_t callback)
+		/// <param name="eventData">event_data reference.</param>
+		internal void _NotifyCallback(ref LibiMobileDevice.idevice_event_t eventData)
 		{
 			// event type
-			switch (((IntPtr)callback.connection_type).ToInt64())
+			switch (eventData.connection_type)
 			{
 				// connected
 				case 1:
 				{
 					// The device is opened and queried before subscribers are told, and handlers
 					// receive the Phone even when Connect returned false.
-					Phone iosDevice = new Phone((IntPtr)callback.UniqueDeviceID);
+					Phone iosDevice = new Phone(eventData.UniqueDeviceID);
 					iosDevice.Connect();
 
 					Connect?.Invoke(this, new ConnectEventArgs { Phone = iosDevice });
@@ -73,12 +73,12 @@ namespace EDSExport.iPhone
 				case 2:
 					// Disconnect and pair events carry only the native id handle, so subscribers
 					// must match it against Phone.Udid themselves.
-					Disconnect?.Invoke(this, new DisconnectEventArgs { Handle = (IntPtr)callback.UniqueDeviceID });
+					Disconnect?.Invoke(this, new DisconnectEventArgs { Handle = eventData.UniqueDeviceID });
 					break;
 
 				// paired
 				case 3:
-					Update?.Invoke(this, new UpdateEventArgs { Handle = (IntPtr)callback.UniqueDeviceID });
+					Update?.Invoke(this, new UpdateEventArgs { Handle = eventData.UniqueDeviceID });
 					break;
 			}
 		}
