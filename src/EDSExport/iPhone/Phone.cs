@@ -39,7 +39,7 @@ namespace EDSExport.iPhone
 		    UniqueDeviceId = ProductType = DeviceName = SerialNumber = string.Empty;
 		    Locked = true;
 
-            Lockdown.LockdownError ldret = Lockdown.Start(_handle, out var service, out var outSvc);
+            Lockdown.LockdownError ldret = Lockdown.Start(_handle, out var client, out var svc);
             if (ldret != Lockdown.LockdownError.LOCKDOWN_E_SUCCESS)
             {
                 return false;
@@ -48,7 +48,7 @@ namespace EDSExport.iPhone
 		    {
 				// query device properties
 
-				ldret = Lockdown.GetProperties(service, out var doc);
+				ldret = Lockdown.GetProperties(client, out var doc);
 
                 if (ldret != Lockdown.LockdownError.LOCKDOWN_E_SUCCESS || doc == null)
                 {
@@ -108,10 +108,10 @@ namespace EDSExport.iPhone
 			    _afc2Svc = _afcSvc = _hAfc = IntPtr.Zero;
 
 			    // Start the afc2 service, falling back to afc.
-			    ldret = Lockdown.lockdownd_start_service(service, "com.apple.afc2", out _afc2Svc);
+			    ldret = Lockdown.lockdownd_start_service(client, "com.apple.afc2", out _afc2Svc);
 			    if (ldret != Lockdown.LockdownError.LOCKDOWN_E_SUCCESS)
 			    {
-				    ldret = Lockdown.lockdownd_start_service(service, "com.apple.afc", out _afcSvc);
+				    ldret = Lockdown.lockdownd_start_service(client, "com.apple.afc", out _afcSvc);
 				    if (ldret != Lockdown.LockdownError.LOCKDOWN_E_SUCCESS)
 					     return false;
 			    }
@@ -122,8 +122,8 @@ namespace EDSExport.iPhone
 		    }
 		    finally
 		    {
-                Lockdown.FreeService(outSvc);
-                Lockdown.FreeClient(service);
+                Lockdown.FreeService(svc);
+                Lockdown.FreeClient(client);
             }
 		    return true;
 	    }
@@ -150,17 +150,17 @@ namespace EDSExport.iPhone
 
 			// for old operating systems
 
-		    Lockdown.LockdownError ldret = Lockdown.Start(_handle, out var service, out var svc);
+		    Lockdown.LockdownError ldret = Lockdown.Start(_handle, out var client, out var svc);
 		    try
 		    {
 				if (ldret != Lockdown.LockdownError.LOCKDOWN_E_SUCCESS)
 					return (int)ldret;
 
-				ldret = Lockdown.lockdownd_validate_pair(service, IntPtr.Zero);
+				ldret = Lockdown.lockdownd_validate_pair(client, IntPtr.Zero);
 		    }
 		    finally
 		    {
-				Lockdown.FreeClient(service);
+				Lockdown.FreeClient(client);
                 Lockdown.FreeService(svc);
             }
 
@@ -170,14 +170,14 @@ namespace EDSExport.iPhone
 	    public bool ConnectViaHouseArrest(string appId)
 	    {
 		    // Get the required information to do the handshake with house_arrest...
-		    Lockdown.LockdownError ldret = Lockdown.Start(_handle, out var service, out var outSvc);
+		    Lockdown.LockdownError ldret = Lockdown.Start(_handle, out var client, out var svc);
 
             if (ldret != Lockdown.LockdownError.LOCKDOWN_E_SUCCESS)
                 return false;
 
 		    try
 		    {
-				var haret = HouseArrest.house_arrest_client_start_service(_handle, out var houseArrest, out var svc);
+				var haret = HouseArrest.house_arrest_client_start_service(_handle, out var houseArrest, out _);
 				if (haret != HouseArrest.house_arrest_error_t.HOUSE_ARREST_E_SUCCESS)
 					return false;
 
@@ -218,8 +218,8 @@ namespace EDSExport.iPhone
 		    }
 		    finally
 		    {
-				Lockdown.FreeService(outSvc);
-                Lockdown.FreeClient(service);
+				Lockdown.FreeService(svc);
+                Lockdown.FreeClient(client);
             }
 	    }
 
@@ -229,7 +229,7 @@ namespace EDSExport.iPhone
             if (_handle == IntPtr.Zero)
 				return null;
 
-		    Lockdown.LockdownError ldret = Lockdown.Start(_handle, out var service, out var svc);
+		    Lockdown.LockdownError ldret = Lockdown.Start(_handle, out var client, out var svc);
 
             if (ldret != Lockdown.LockdownError.LOCKDOWN_E_SUCCESS)
                 return null;
@@ -249,7 +249,7 @@ namespace EDSExport.iPhone
 		    }
 		    finally
 		    {
-				Lockdown.FreeClient(service);
+				Lockdown.FreeClient(client);
                 Lockdown.FreeService(svc);
             }
 
@@ -258,16 +258,15 @@ namespace EDSExport.iPhone
 
 	    public bool FileExists(string path)
 	    {
-		    // Zero is AFC success, and the info dictionary is freed only in that case, when it was
-		    // returned.
-		    int ret = (int) AFC.afc_get_file_info(_hAfc, path, out var info);
+		    // The info dictionary is freed only on success, when it was returned.
+		    var ret = AFC.afc_get_file_info(_hAfc, path, out var info);
 
-		    if (ret == 0)
+		    if (ret == AFC.AFCError.AFC_E_SUCCESS)
 		    {
 			    AFC.afc_dictionary_free(info);
 		    }
 
-		    return ret == 0;
+		    return ret == AFC.AFCError.AFC_E_SUCCESS;
 		}
 
 		public void DeleteFile(string path)
