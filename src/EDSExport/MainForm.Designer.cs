@@ -108,7 +108,7 @@ namespace EDSExport
             this.refreshContainers.TabIndex = 7;
             this.refreshContainers.Text = "Обновить";
             this.refreshContainers.UseVisualStyleBackColor = true;
-            this.refreshContainers.Click += new System.EventHandler(this.SelectFile_Click);
+            this.refreshContainers.Click += new System.EventHandler(this.RefreshContainers_Click);
             this.deleteExportBtn.Font = new System.Drawing.Font("Arial", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Pixel);
             this.deleteExportBtn.Location = new System.Drawing.Point(228, 125);
             this.deleteExportBtn.Name = "deleteExportBtn";

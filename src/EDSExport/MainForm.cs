@@ -488,7 +488,7 @@ namespace EDSExport
             UpdateCurrentApp();
         }
 
-        private void SelectFile_Click(object sender, EventArgs e)
+        private void RefreshContainers_Click(object sender, EventArgs e)
         {
             UpdateContainers();
         }
