@@ -87,7 +87,7 @@ namespace EDSExport
                     // decryption password.
                     if (n == -2 && lastError == 0x57)
                     {
-                        LogLine(String.Format("Неверный пароль для расшифровки ключа"));
+                        LogLine("Неверный пароль для расшифровки ключа");
                         return false;
                     }
                     else
